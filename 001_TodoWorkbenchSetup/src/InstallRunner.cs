@@ -181,6 +181,7 @@ namespace TodoWorkbenchSetup {
                     }
                 }
             }
+            UnixMode.MarkExecutable(Path.Combine(appDir, "node.exe"));
             // 启动器复制到安装目录下作为主程序，app 目录里的那份删掉
             string launcher = Path.Combine(appDir, "Launcher.exe");
             if (!File.Exists(launcher)) throw new InvalidOperationException("安装包里缺少启动器。");

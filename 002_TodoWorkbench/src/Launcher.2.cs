@@ -168,6 +168,7 @@ namespace TodoWorkbench
                         using (Stream s = asm.GetManifestResourceStream("payload.zip"))
                         using (FileStream fs = File.Create(zip)) s.CopyTo(fs);
                         ZipFile.ExtractToDirectory(zip, target);
+                        TodoWorkbenchSetup.UnixMode.MarkExecutable(Path.Combine(target, "node.exe"));
                         try { File.Delete(zip); } catch { }
                         // .ready is written last, after extraction succeeds, so its presence marks
                         // a finished unpack. The payload zip is copied to disk first because

@@ -40,7 +40,7 @@ namespace TodoWorkbench {
 
    // The rows sit at tops 136 and 174 and the buttons at 224, so every position here is fixed by
    // hand and must be shifted together.
-   AddRow("本地地址", url,        136, 74, delegate { Copy(url); });
+   AddRow("本地地址", url,        136,374, delegate { Copy(url); });
    AddRow("数据目录", dataDir,    174,300, delegate { Program.OpenFolder(dataDir); });
 
    var open = MakeButton("再次打开浏览器", 20,224,140, true);
@@ -84,7 +84,7 @@ namespace TodoWorkbench {
    Controls.Add(b);
   }
 
-  static Button MakeButton(string text, int x, int y, int w, bool primary) {
+  internal static Button MakeButton(string text, int x, int y, int w, bool primary) {
    var b = new Button();
    b.Text = text; b.Bounds = new Rectangle(x,y,w,30); b.FlatStyle = FlatStyle.Flat;
    if (primary) { b.BackColor = Color.FromArgb(37,99,235); b.ForeColor = Color.White; b.FlatAppearance.BorderSize = 0; }
