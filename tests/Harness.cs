@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -19,7 +20,15 @@ static class Harness {
  public static string NewDir() {
   string d = Path.Combine(Path.GetTempPath(), "twtest-" + Guid.NewGuid().ToString("N").Substring(0, 8));
   Directory.CreateDirectory(d);
+  made.Add(d);
   return d;
+ }
+
+ // 每个测试结束时删掉它建的临时目录（里面有 node.exe 的副本，不小）
+ static readonly List<string> made = new List<string>();
+ public static void CleanUp() {
+  foreach (string d in made) try { Directory.Delete(d, true); } catch { }
+  made.Clear();
  }
 
  // 原地版的样子：启动器旁边放着 node.exe、src/server.mjs、public/index.html

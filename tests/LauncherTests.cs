@@ -9,7 +9,9 @@ using TodoWorkbench;
 using Xunit;
 using static Harness;
 
-public class LauncherTests {
+public class LauncherTests : IDisposable {
+ public void Dispose() { CleanUp(); }
+
  static object Call(string name, params object[] args) {
   return typeof(Program).GetMethod(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, args);
  }

@@ -9,7 +9,9 @@ using setup::TodoWorkbenchSetup;
 using Xunit;
 using static Harness;
 
-public class SetupTests {
+public class SetupTests : IDisposable {
+ public void Dispose() { CleanUp(); }
+
  // .lnk 里 LinkInfo 的 Unicode 本地路径
  static string LinkTarget(byte[] lnk) {
   int info = 0x4C, at = info + BitConverter.ToInt32(lnk, info + 0x1C), end = at;
