@@ -30,7 +30,7 @@ namespace TodoWorkbench {
   static bool DeleteTree(string dir, string keep) {
    if (!Directory.Exists(dir)) return true;
    dir = Path.GetFullPath(dir);
-   bool ok = TodoWorkbenchSetup.Shortcuts.Remove();
+   bool ok = true;
    foreach (string d in Directory.GetDirectories(dir))
     if (!string.Equals(d, keep, StringComparison.OrdinalIgnoreCase)) ok &= DeleteTree(d, keep);
    foreach (string f in Directory.GetFiles(dir)) {
