@@ -13,7 +13,7 @@ namespace TodoWorkbenchSetup {
     internal sealed class SetupWizard : Form {
         private readonly Ini ini;
         private readonly Panel[] pages = new Panel[3];
-        private readonly RadioButton userScope, machineScope;
+        private readonly RadioButton machineScope;
         private readonly TextBox dirBox, dataBox;
         private readonly CheckBox desktop, launch;
         private readonly Label status, resultTitle, resultText;
@@ -37,7 +37,7 @@ namespace TodoWorkbenchSetup {
             // 第 1 页：安装选项
             Panel p = pages[0];
             p.Controls.Add(Title("安装选项"));
-            userScope = new RadioButton { Text = "仅本账户", Bounds = new Rectangle(24, 64, 180, 26), Checked = !ini.Machine };
+            var userScope = new RadioButton { Text = "仅本账户", Bounds = new Rectangle(24, 64, 180, 26), Checked = !ini.Machine };
             machineScope = new RadioButton { Text = "所有用户（需要管理员）", Bounds = new Rectangle(216, 64, 300, 26), Checked = ini.Machine };
             machineScope.CheckedChanged += delegate { if (!dirEdited) SetDir(Paths.DefaultDir(machineScope.Checked)); };
             p.Controls.Add(userScope); p.Controls.Add(machineScope);
@@ -133,7 +133,7 @@ namespace TodoWorkbenchSetup {
             runner.Done += (code, message) => {
                 if (code == 0 && desktop.Checked) Shortcuts.CreateDesktop(Path.Combine(installDir, "待办工作台.exe"), installDir);
                 if (code == 0) ShowResult(true, runner.SelfCheckMessage, runner.SelfCheckOk);
-                else ShowResult(false, "原因：" + message + "\r\n\r\n详细日志：" + (SetupLog.Path ?? "(没有日志)"), false);
+                else ShowFailure(message);
                 runner.Dispose();
             };
             runner.Start();
@@ -151,7 +151,7 @@ namespace TodoWorkbenchSetup {
                 SetupLog.W("elevated exit=" + code);
                 BeginInvoke(new Action(() => {
                     if (code == 0) ShowResult(true, "已为所有用户安装。", true);
-                    else ShowResult(false, "原因：" + why + code + "\r\n\r\n详细日志：" + (SetupLog.Path ?? "(没有日志)"), false);
+                    else ShowFailure(why + code);
                 }));
             }) { IsBackground = true }.Start();
         }
@@ -164,6 +164,10 @@ namespace TodoWorkbenchSetup {
             launch.Enabled = ok;
             if (!ok) launch.Checked = false;
             ShowPage(3);
+        }
+
+        private void ShowFailure(string reason) {
+            ShowResult(false, "原因：" + reason + "\r\n\r\n详细日志：" + (SetupLog.Path ?? "(没有日志)"), false);
         }
 
         private void Finish() {
