@@ -108,6 +108,10 @@ public class LauncherTests : IDisposable {
   string app = Path.Combine(home, ".local", "share", "TodoWorkbench", "app-1.10.0");
   Assert.Equal("1.10.0|" + new FileInfo(Path.Combine(app, "node.exe")).Length, File.ReadAllText(Path.Combine(app, ".ready")));
   Assert.Contains("app=" + app, File.ReadAllText(Path.Combine(home, "工作台数据", "server.log")));
+  // 解压中途断了（三个文件都在，.ready 还没写）：下次启动删掉重解压
+  File.Delete(Path.Combine(app, ".ready"));
+  Assert.Equal(0, Run(exe, "--selftest", home));
+  Assert.True(File.Exists(Path.Combine(app, ".ready")));
  }
 
  [Fact]

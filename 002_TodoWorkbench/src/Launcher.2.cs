@@ -141,7 +141,8 @@ namespace TodoWorkbench
             if (installed != null) return installed;
 
             Assembly asm = Assembly.GetExecutingAssembly();
-            if (!HasResource(asm, "payload.zip")) return exeDir; // 原地版：直接用安装目录
+            string payload;
+            if (!HasResource(asm, "payload.zip", out payload)) return exeDir; // 原地版：直接用安装目录
 
             string ver = AppInfo.Version;
             string[] roots = new string[] {
@@ -165,7 +166,7 @@ namespace TodoWorkbench
                         if (Directory.Exists(target)) Directory.Delete(target, true);
                         Directory.CreateDirectory(target);
                         string zip = Path.Combine(root, "payload-" + ver + ".zip");
-                        using (Stream s = asm.GetManifestResourceStream("payload.zip"))
+                        using (Stream s = asm.GetManifestResourceStream(payload))
                         using (FileStream fs = File.Create(zip)) s.CopyTo(fs);
                         ZipFile.ExtractToDirectory(zip, target);
                         TodoWorkbenchSetup.UnixMode.MarkExecutable(Path.Combine(target, "node.exe"));
@@ -215,7 +216,7 @@ namespace TodoWorkbench
                 if (!File.Exists(node) || !File.Exists(srv) || !File.Exists(idx)) return false;
                 // 安装版：.ready 记录了打包时校验过的 node.exe 字节数；不一致就是没装完整或被覆盖过，重解压
                 string ready = Path.Combine(dir, ".ready");
-                if (!File.Exists(ready)) return true; // 原地版：直接用
+                if (!File.Exists(ready)) return false; // 没有 .ready：解压或安装中途断了
                 string[] parts = File.ReadAllText(ready, Encoding.UTF8).Split('|');
                 long expect;
                 // A .ready file without a parsable "version|size" pair still counts as complete;
@@ -229,12 +230,13 @@ namespace TodoWorkbench
 
         static long NodeSize(string dir) { try { return new FileInfo(Path.Combine(dir, "node.exe")).Length; } catch { return -1; } }
 
-        static bool HasResource(Assembly asm, string name)
+        static bool HasResource(Assembly asm, string name, out string found)
         {
             string[] ns = asm.GetManifestResourceNames();
             // Manifest names usually carry a namespace prefix, so a suffix match on "." plus the
-            // name is accepted too.
-            foreach (string n in ns) if (n == name || n.EndsWith("." + name, StringComparison.OrdinalIgnoreCase)) return true;
+            // name is accepted too; found is the full name to open the stream with.
+            foreach (string n in ns) if (n == name || n.EndsWith("." + name, StringComparison.OrdinalIgnoreCase)) { found = n; return true; }
+            found = null;
             return false;
         }
 

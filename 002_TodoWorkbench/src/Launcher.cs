@@ -104,7 +104,7 @@ namespace TodoWorkbench {
    // This copies the whole text box, so the error-code header goes with the log.
    var cp = new Button { Text = "复制", Dock = DockStyle.Bottom, Height = 32 }; cp.Click += delegate { Program.CopyText(t.Text); };
    w.Controls.Add(cp);
-   w.ShowDialog(this);
+   using (w) w.ShowDialog(this);
   }
  }
 }
