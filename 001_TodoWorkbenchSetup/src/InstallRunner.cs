@@ -60,10 +60,8 @@ namespace TodoWorkbenchSetup {
 
         private void Work() {
             // A trailing backslash is removed so later Path.Combine calls and the registry
-            // InstallLocation get a consistent form; a drive root keeps it, as "C:" alone is
-            // drive-relative.
-            string dir = (ini.Dir ?? Paths.DefaultDir(ini.Machine)).TrimEnd('\\');
-            if (dir.Length == 2 && dir[1] == ':') dir += "\\";
+            // InstallLocation get a consistent form.
+            string dir = Paths.TrimTrailingBackslash(ini.Dir ?? Paths.DefaultDir(ini.Machine));
             SetupLog.W("work start dir=" + dir + " silent=" + silent);
             try {
                 Report("正在检查安装位置…", 5, "✓ 检查安装位置");
@@ -201,8 +199,7 @@ namespace TodoWorkbenchSetup {
 
         private void WriteConfig(string dir) {
             // 数据目录由用户选（默认在本账户的本地数据里）
-            string data = string.IsNullOrWhiteSpace(ini.DataDir) ? Paths.DataDir : ini.DataDir.Trim().TrimEnd('\\');
-            if (data.Length == 2 && data[1] == ':') data += "\\"; // 盘符根目录保留反斜杠，"D:" 是相对路径
+            string data = string.IsNullOrWhiteSpace(ini.DataDir) ? Paths.DataDir : Paths.TrimTrailingBackslash(ini.DataDir.Trim());
             // A data folder that cannot be created is not fatal; the path is still written to the
             // config.
             try { Directory.CreateDirectory(data); }

@@ -23,6 +23,12 @@ namespace TodoWorkbenchSetup {
             }
         }
 
+        // 去掉末尾的反斜杠；盘符根目录（C:\）保留，单写 "C:" 是相对路径
+        public static string TrimTrailingBackslash(string dir) {
+            dir = dir.TrimEnd('\\');
+            return dir.Length == 2 && dir[1] == ':' ? dir + "\\" : dir;
+        }
+
         public static string DefaultDir(bool machine) {
             if (machine) return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "TodoWorkbench");
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "TodoWorkbench");

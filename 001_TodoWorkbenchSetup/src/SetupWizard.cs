@@ -117,9 +117,10 @@ namespace TodoWorkbenchSetup {
                 MessageBox.Show(this, "请填写安装位置和待办数据位置。", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            installDir = dir.TrimEnd('\\');
+            installDir = Paths.TrimTrailingBackslash(dir);
             ShowPage(2);
-            if (machineScope.Checked && !Paths.IsElevated) { Elevate(installDir, data.TrimEnd('\\')); return; }
+            // 命令行里结尾的 \" 会吞掉引号，所以传不带反斜杠的；盘符根目录由 InstallRunner 补回
+            if (machineScope.Checked && !Paths.IsElevated) { Elevate(dir.TrimEnd('\\'), data.TrimEnd('\\')); return; }
 
             ini.Dir = dir; ini.DataDir = data; ini.Machine = machineScope.Checked; ini.Desktop = desktop.Checked;
             var runner = new InstallRunner(ini, false);
