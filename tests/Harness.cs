@@ -14,8 +14,8 @@ static class Harness {
  public static readonly string TestDir = AppDomain.CurrentDomain.BaseDirectory;
  public static readonly string Root = Path.GetFullPath(Path.Combine(TestDir, "..", "..", "..", ".."));
  static readonly string Config = new DirectoryInfo(TestDir).Parent.Name;
- public static readonly string LauncherOut = Path.Combine(Root, "002_TodoWorkbench", "bin", Config, "net48");
- public static readonly string SetupExe = Path.Combine(Root, "001_TodoWorkbenchSetup", "bin", Config, "net48", "TodoWorkbenchSetup.exe");
+ public static readonly string LauncherOut = Path.Combine(Root, "TodoWorkbench", "bin", Config, "net48");
+ public static readonly string SetupExe = Path.Combine(Root, "TodoWorkbenchSetup", "bin", Config, "net48", "TodoWorkbenchSetup.exe");
 
  public static string NewDir() {
   string d = Path.Combine(Path.GetTempPath(), "twtest-" + Guid.NewGuid().ToString("N").Substring(0, 8));
