@@ -47,7 +47,7 @@ namespace TodoWorkbench
                 Log("main args=[" + string.Join(" ", args) + "] exeDir=" + exeDir + " selftest=" + selftest);
 
                 if (uninstall) { Application.Run(new UninstallForm(exeDir, dataDir)); return; }
-                if (HasArg(args, "--uninstall-silent")) { bool dd = HasArg(args, "--drop-data"); Environment.Exit(Uninstaller.Purge(exeDir, dataDir, dd) ? 0 : 1); }
+                if (HasArg(args, "--uninstall-silent")) { bool dropData = HasArg(args, "--drop-data"); Environment.Exit(Uninstaller.Purge(exeDir, dataDir, dropData) ? 0 : 1); }
 
                 if (selftest)
                 {
@@ -426,10 +426,10 @@ namespace TodoWorkbench
                 {
                     try
                     {
-                        string pa = "--app=" + url + " --window-size=1440,900 --no-first-run --no-default-browser-check"
+                        string args = "--app=" + url + " --window-size=1440,900 --no-first-run --no-default-browser-check"
                             + " --disable-sync --disable-features=msEdgeSyncPromo,msEdgeSigninPromo";
-                        if (!string.IsNullOrEmpty(profileDir)) pa += " --user-data-dir=\"" + profileDir + "\"";
-                        ProcessStartInfo psi = new ProcessStartInfo(exe, pa);
+                        if (!string.IsNullOrEmpty(profileDir)) args += " --user-data-dir=\"" + profileDir + "\"";
+                        ProcessStartInfo psi = new ProcessStartInfo(exe, args);
                         psi.UseShellExecute = true;
                         Process p = Process.Start(psi);
                         Log("app-mode via " + exe + (string.IsNullOrEmpty(profileDir) ? " (default profile)" : " profile=" + profileDir));

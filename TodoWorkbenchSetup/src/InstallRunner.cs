@@ -62,7 +62,7 @@ namespace TodoWorkbenchSetup {
             // A trailing backslash is removed so later Path.Combine calls and the registry
             // InstallLocation get a consistent form.
             string dir = Paths.TrimTrailingBackslash(ini.Dir ?? Paths.DefaultDir(ini.Machine));
-            SetupLog.W("work start dir=" + dir + " silent=" + silent);
+            SetupLog.Write("work start dir=" + dir + " silent=" + silent);
             try {
                 Report("正在检查安装位置…", 5, "✓ 检查安装位置");
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
@@ -72,29 +72,29 @@ namespace TodoWorkbenchSetup {
                 Report("正在解压运行组件…（约 30 秒，仅首次安装需要这么久）", -1, "· 复制程序文件");
                 int count = ExtractBundle(dir);
                 Report("正在写配置文件…", 88, "✓ 复制程序文件（" + count + " 个）");
-                SetupLog.W("extracted files=" + count);
+                SetupLog.Write("extracted files=" + count);
 
                 WriteConfig(dir);
-                SetupLog.W("config written");
+                SetupLog.Write("config written");
 
                 Report("正在注册开始菜单…", 92, "✓ 注册开始菜单");
-                SetupLog.W("start menu begin");
+                SetupLog.Write("start menu begin");
                 // A failed Start-menu shortcut is only logged; the install continues, although the
                 // next log line still says ok.
-                if (!Shortcuts.CreateStartMenu(Path.Combine(dir, "待办工作台.exe"), dir)) SetupLog.W("warn: start menu skipped");
-                SetupLog.W("start menu ok");
+                if (!Shortcuts.CreateStartMenu(Path.Combine(dir, "待办工作台.exe"), dir)) SetupLog.Write("warn: start menu skipped");
+                SetupLog.Write("start menu ok");
 
                 Report("正在写卸载信息…", 96, "✓ 写入卸载信息");
                 // A registry failure (e.g. no write access to the hive) is logged and does not
                 // fail the install.
-                try { WriteUninstallEntry(dir); SetupLog.W("uninstall entry ok"); }
-                catch (Exception ue) { SetupLog.W("warn: uninstall entry failed -> " + ue.Message); }
+                try { WriteUninstallEntry(dir); SetupLog.Write("uninstall entry ok"); }
+                catch (Exception ue) { SetupLog.Write("warn: uninstall entry failed -> " + ue.Message); }
 
                 // Only silent runs create the desktop shortcut here, and only when --no-desktop
                 // was not given.
                 if (silent && ini.Desktop) {
                     Shortcuts.CreateDesktop(Path.Combine(dir, "待办工作台.exe"), dir);
-                    SetupLog.W("desktop shortcut ok");
+                    SetupLog.Write("desktop shortcut ok");
                 }
 
                 Report("正在自检…", 98, "✓ 安装完成，正在自检");
@@ -110,7 +110,7 @@ namespace TodoWorkbenchSetup {
                         // The wait is capped at 60 seconds; on timeout the code is reported as -1
                         // and the process is left running.
                         bool ok = p.WaitForExit(60000);
-                        SetupLog.W("selftest exited=" + ok + " code=" + (ok ? p.ExitCode : -1));
+                        SetupLog.Write("selftest exited=" + ok + " code=" + (ok ? p.ExitCode : -1));
                         if (!ok || p.ExitCode != 0) {
                             SelfCheckOk = false;
                             SelfCheckMessage = "自检没有通过：本地服务没能启动（自检退出码 " + (ok ? p.ExitCode : -1) + "，日志见安装目录 logs）。";
@@ -128,7 +128,7 @@ namespace TodoWorkbenchSetup {
                 FinishUi(0, "ok");
             } catch (Exception e) {
                 Result = 1;
-                SetupLog.W("work failed " + e);
+                SetupLog.Write("work failed " + e);
                 FinishUi(1, e.Message);
             }
         }
@@ -157,10 +157,10 @@ namespace TodoWorkbenchSetup {
         }
 
         private int ExtractBundle(string dir) {
-            SetupLog.W("extract start dir=" + dir);
+            SetupLog.Write("extract start dir=" + dir);
             Assembly asm = Assembly.GetExecutingAssembly();
             string[] names = asm.GetManifestResourceNames();
-            SetupLog.W("resources=" + string.Join(",", names));
+            SetupLog.Write("resources=" + string.Join(",", names));
             string appDir = Path.Combine(dir, "app", "1.10.0");
             // Any earlier copy of this versioned folder is removed first, so files dropped from
             // the bundle do not linger.
@@ -203,7 +203,7 @@ namespace TodoWorkbenchSetup {
             // A data folder that cannot be created is not fatal; the path is still written to the
             // config.
             try { Directory.CreateDirectory(data); }
-            catch (Exception e) { SetupLog.W("warn: create data dir " + data + " -> " + e.Message + "（留给启动器首次运行时决定）"); }
+            catch (Exception e) { SetupLog.Write("warn: create data dir " + data + " -> " + e.Message + "（留给启动器首次运行时决定）"); }
             // The JSON is built by hand. Only backslashes are escaped, e.g. C:\d becomes "C:\\d";
             // quotes in the path are not escaped.
             string json = "{\r\n  \"dataDir\": \"" + data.Replace("\\", "\\\\") + "\",\r\n  \"version\": \"1.10.0"
@@ -215,10 +215,10 @@ namespace TodoWorkbenchSetup {
             string exe = Path.Combine(dir, "待办工作台.exe");
             // A machine install uses the 64-bit HKLM view so the entry lands outside WOW6432Node.
             // A per-user install uses HKCU.
-            using (RegistryKey basee = ini.Machine
+            using (RegistryKey baseKey = ini.Machine
                        ? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
                        : RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default))
-            using (RegistryKey key = basee.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\TodoWorkbench")) {
+            using (RegistryKey key = baseKey.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\TodoWorkbench")) {
                 key.SetValue("DisplayName", "待办工作台", RegistryValueKind.String);
                 key.SetValue("DisplayVersion", "1.10.0", RegistryValueKind.String);
                 key.SetValue("Publisher", "陈春天的哥哥", RegistryValueKind.String);

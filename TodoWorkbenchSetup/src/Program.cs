@@ -37,7 +37,7 @@ namespace TodoWorkbenchSetup {
 
             Ini i = Ini.Parse(args);
             SetupLog.Init();
-            SetupLog.W("args=[" + string.Join(" ", args) + "] elevated=" + i.Elevated + " machine=" + i.Machine
+            SetupLog.Write("args=[" + string.Join(" ", args) + "] elevated=" + i.Elevated + " machine=" + i.Machine
                 + " dir=" + (i.Dir ?? "(default)") + " data=" + (i.DataDir ?? "(default)") + " desktop=" + i.Desktop + " launch=" + i.Launch);
 
             try {
@@ -48,7 +48,7 @@ namespace TodoWorkbenchSetup {
                     var runner = new InstallRunner(i, true);
                     runner.Start();
                     Application.Run(runner);
-                    SetupLog.W("silent exit=" + runner.Result);
+                    SetupLog.Write("silent exit=" + runner.Result);
                     // Environment.Exit here keeps the code from falling through to the interactive
                     // wizard branches below.
                     Environment.Exit(runner.Result);
@@ -75,7 +75,7 @@ namespace TodoWorkbenchSetup {
                         }
                         string report = wiz.VerifyLayout();
                         Console.WriteLine(report);
-                        SetupLog.W("verify:\r\n" + report);
+                        SetupLog.Write("verify:\r\n" + report);
                         wiz.Close();
                         // Exit code 3 signals a failed layout check to scripts; the Exit(0) after
                         // this block is never reached.
@@ -93,7 +93,7 @@ namespace TodoWorkbenchSetup {
                 }
                 Application.Run(new SetupWizard(i));
             } catch (Exception e) {
-                SetupLog.W("fatal " + e);
+                SetupLog.Write("fatal " + e);
                 MessageBox.Show("安装程序出错：" + e.Message, "待办工作台",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Environment.Exit(1);

@@ -18,7 +18,7 @@ namespace TodoWorkbenchSetup {
         public static void Init() {
             string[] candidates = Candidates();
             // The first folder where an empty append succeeds is used. If none work, path stays
-            // null and every later W call does nothing.
+            // null and every later Write call does nothing.
             foreach (string dir in candidates) {
                 try {
                     Directory.CreateDirectory(dir);
@@ -29,7 +29,7 @@ namespace TodoWorkbenchSetup {
                 } catch { }
             }
             // This first line is written only when a log file was found.
-            W("==== setup start " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " log=" + (path ?? "(none)") + " ====");
+            Write("==== setup start " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " log=" + (path ?? "(none)") + " ====");
         }
 
         static string[] Candidates() {
@@ -44,7 +44,7 @@ namespace TodoWorkbenchSetup {
             return new[] { exeDir, temp, local };
         }
 
-        public static void W(string line) {
+        public static void Write(string line) {
             if (path == null) return;
             try {
                 // Write failures are swallowed so that logging can never abort an install.

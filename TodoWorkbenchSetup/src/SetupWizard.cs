@@ -149,7 +149,7 @@ namespace TodoWorkbenchSetup {
                 int code; string why = "管理员安装退出码 ";
                 try { using (Process p = Process.Start(psi)) { p.WaitForExit(); code = p.ExitCode; } }
                 catch (Exception e) { code = -1; why = e.Message + "，退出码 "; }
-                SetupLog.W("elevated exit=" + code);
+                SetupLog.Write("elevated exit=" + code);
                 BeginInvoke(new Action(() => {
                     if (code == 0) ShowResult(true, "已为所有用户安装。", true);
                     else ShowFailure(why + code);
@@ -175,7 +175,7 @@ namespace TodoWorkbenchSetup {
             if (installed && launch.Checked) {
                 try {
                     Process.Start(new ProcessStartInfo(Path.Combine(installDir, "待办工作台.exe")) { UseShellExecute = true, WorkingDirectory = installDir });
-                } catch (Exception e) { SetupLog.W("launch failed " + e.Message); }
+                } catch (Exception e) { SetupLog.Write("launch failed " + e.Message); }
             }
             Close();
         }
@@ -230,7 +230,7 @@ namespace TodoWorkbenchSetup {
                 sb.AppendLine(VerifyLayout());
             }
             Console.Write(sb.ToString());
-            SetupLog.W("layout:\r\n" + sb);
+            SetupLog.Write("layout:\r\n" + sb);
         }
     }
 }
