@@ -63,7 +63,7 @@ namespace TodoWorkbench
             catch (Exception ex)
             {
                 Log("FATAL " + ex);
-                if (!selftest) MessageBox.Show("启动出错：" + ex.Message + "\n\n日志：" + (logFile ?? "(写不进去)"), "待办工作台", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                if (!selftest) MessageBox.Show("启动出错：" + ex.Message + "\n\n日志：" + (logFile ?? "(写不进去)"), AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Environment.Exit(1);
             }
         }
@@ -232,10 +232,9 @@ namespace TodoWorkbench
 
         static bool HasResource(Assembly asm, string name, out string found)
         {
-            string[] ns = asm.GetManifestResourceNames();
             // Manifest names usually carry a namespace prefix, so a suffix match on "." plus the
             // name is accepted too; found is the full name to open the stream with.
-            foreach (string n in ns) if (n == name || n.EndsWith("." + name, StringComparison.OrdinalIgnoreCase)) { found = n; return true; }
+            foreach (string n in asm.GetManifestResourceNames()) if (n == name || n.EndsWith("." + name, StringComparison.OrdinalIgnoreCase)) { found = n; return true; }
             found = null;
             return false;
         }
@@ -265,7 +264,7 @@ namespace TodoWorkbench
             // node.exe, which is how a second launcher instance attaches to the first one's
             // server.
             runningPort = FindRunningPort();
-            if (runningPort > 0) { Log("already running on " + runningPort); return "http://127.0.0.1:" + runningPort + "/"; }
+            if (runningPort > 0) { Log("already running on " + runningPort); return ServerUrl; }
 
             string node = Path.Combine(appDir, "node.exe");
             string srv = Path.Combine(appDir, "src", "server.mjs");
@@ -298,7 +297,7 @@ namespace TodoWorkbench
                 Thread.Sleep(200);
                 if (p.HasExited) throw new InvalidOperationException("本地服务启动后立即退出（退出码 " + p.ExitCode + "），详情见 server.log");
                 int port = FindRunningPort();
-                if (port > 0) { runningPort = port; Log("server ready on " + port + " after " + sw.ElapsedMilliseconds + "ms"); return "http://127.0.0.1:" + port + "/"; }
+                if (port > 0) { runningPort = port; Log("server ready on " + port + " after " + sw.ElapsedMilliseconds + "ms"); return ServerUrl; }
             }
             throw new TimeoutException("等了 30 秒本地服务还没起来，详情见 server.log");
         }
@@ -308,8 +307,7 @@ namespace TodoWorkbench
             foreach (int port in AppInfo.Ports)
             {
                 if (!IsListening(port)) continue;
-                string body = Health(port);
-                if (body != null) return port;
+                if (Health(port) != null) return port;
             }
             return 0;
         }
@@ -509,20 +507,18 @@ namespace TodoWorkbench
         public static bool WaitForAppWindow(int timeoutMs)
         {
             int start = Environment.TickCount;
-            string wantedTitle = "待办工作台";
             // TickCount subtraction stays correct across its wraparound because the difference is
             // taken in int arithmetic.
             while (Environment.TickCount - start < timeoutMs)
             {
-                Process[] all = Process.GetProcesses();
-                foreach (Process p in all)
+                foreach (Process p in Process.GetProcesses())
                 {
                     try
                     {
                         string name = p.ProcessName.ToLowerInvariant();
                         if (name != "msedge" && name != "chrome") continue;
                         string title = p.MainWindowTitle;
-                        if (title != null && title.IndexOf(wantedTitle, StringComparison.Ordinal) >= 0)
+                        if (title != null && title.IndexOf(AppInfo.Name, StringComparison.Ordinal) >= 0)
                         {
                             Log("app window title matched: " + title);
                             return true;
@@ -606,11 +602,11 @@ namespace TodoWorkbench
         public event Action OnStuck;
         public StatusForm()
         {
-            Text = "待办工作台"; FormBorderStyle = FormBorderStyle.None; StartPosition = FormStartPosition.CenterScreen;
+            Text = AppInfo.Name; FormBorderStyle = FormBorderStyle.None; StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(430, 172); BackColor = Color.White; ShowInTaskbar = false; TopMost = true;
             Panel accent = new Panel() { BackColor = Color.FromArgb(37, 99, 235), Bounds = new Rectangle(0, 0, 6, ClientSize.Height) };
             Controls.Add(accent);
-            title = new Label() { Text = "待办工作台", Font = new Font("Microsoft YaHei UI", 13, FontStyle.Bold), ForeColor = Color.FromArgb(17, 24, 39), Bounds = new Rectangle(28, 24, 380, 28) };
+            title = new Label() { Text = AppInfo.Name, Font = new Font("Microsoft YaHei UI", 13, FontStyle.Bold), ForeColor = Color.FromArgb(17, 24, 39), Bounds = new Rectangle(28, 24, 380, 28) };
             Controls.Add(title);
             status = new Label() { Text = "正在启动…", Font = new Font("Microsoft YaHei UI", 9.75f), ForeColor = Color.FromArgb(75, 85, 99), Bounds = new Rectangle(28, 60, 380, 44) };
             Controls.Add(status);

@@ -19,8 +19,7 @@ namespace TodoWorkbenchSetup {
         /// </summary>
         public static Ini Parse(string[] args) {
             Ini i = new Ini();
-            foreach (string raw in args) {
-                string a = raw;
+            foreach (string a in args) {
                 if (string.Equals(a, "--elevated", StringComparison.OrdinalIgnoreCase)) i.Elevated = true;
                 else if (string.Equals(a, "--machine", StringComparison.OrdinalIgnoreCase)) i.Machine = true;
                 else if (string.Equals(a, "--user", StringComparison.OrdinalIgnoreCase)) i.Machine = false;

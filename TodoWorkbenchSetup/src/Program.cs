@@ -67,7 +67,7 @@ namespace TodoWorkbenchSetup {
                         wiz.ShowPreview(i.Preview > 0 ? i.Preview : 1);
                         wiz.Show();
                         Application.DoEvents();
-                        System.Threading.Thread.Sleep(400);
+                        Thread.Sleep(400);
                         Application.DoEvents();
                         using (Bitmap bmp = new Bitmap(wiz.Width, wiz.Height)) {
                             wiz.DrawToBitmap(bmp, new Rectangle(0, 0, wiz.Width, wiz.Height));

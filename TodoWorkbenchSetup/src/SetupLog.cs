@@ -16,10 +16,9 @@ namespace TodoWorkbenchSetup {
         public static string Path { get { return path; } }
 
         public static void Init() {
-            string[] candidates = Candidates();
             // The first folder where an empty append succeeds is used. If none work, path stays
             // null and every later Write call does nothing.
-            foreach (string dir in candidates) {
+            foreach (string dir in Candidates()) {
                 try {
                     Directory.CreateDirectory(dir);
                     string p = System.IO.Path.Combine(dir, "setup.log");
